@@ -60,7 +60,7 @@ internal static class PickWindow
         };
         list.KeyDown += (_, e) =>
         {
-            if (e.Key == Key.Enter && list.SelectedIndex >= 0)
+            if (e.Key == System.Windows.Input.Key.Enter && list.SelectedIndex >= 0)
             {
                 result = list.SelectedIndex;
                 w.Close();
