@@ -42,7 +42,7 @@ internal static class Fmt
     {
         if (s.Format == "Fix" && Math.Abs(v) < 1e10)
         {
-            string f = Math.Abs(v).ToString("F" + s.Digits, Inv);
+            string f = Math.Round(Math.Abs(v), s.Digits, MidpointRounding.AwayFromZero).ToString("F" + s.Digits, Inv);
             return Signed(f.Any(c => c is >= '1' and <= '9') ? v : 0, f, s);
         }
         if (v == 0) return "0";
