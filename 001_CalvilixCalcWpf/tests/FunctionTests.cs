@@ -70,7 +70,7 @@ public class FunctionTests
     {
         for (int i = 0; i < 20; i++)
         {
-            double r = double.Parse(Press("SHIFT . =").Result!);
+            double r = double.Parse(Press("SHIFT . =").Result!.Replace("×10^−", "E-"));   // 0.002 shows as 2×10^−3
             Assert.InRange(r, 0, 0.999);
             Assert.Equal(r, Math.Round(r, 3));
             Assert.InRange(int.Parse(Press("ALPHA . 1 SHIFT ) 6 ) =").Result!), 1, 6);
