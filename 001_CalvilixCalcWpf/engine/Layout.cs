@@ -63,13 +63,18 @@ public static class Layout
         return list;
     }
 
-    private static void Add(LayoutRow row, List<Entry> list)
+    // A bracket that a slot opens and leaves open closes at the slot's end, as at the line's.
+    private static void Add(LayoutRow row, List<Entry> list, bool inSlot = false)
     {
+        int open = 0;
         for (int i = 0; i < row.Items.Count; i++)
         {
             switch (row.Items[i])
             {
-                case LayoutText t: list.Add(new Entry(t.Tok, row, i)); break;
+                case LayoutText t:
+                    list.Add(new Entry(t.Tok, row, i));
+                    open += t.Text.EndsWith('(') ? 1 : t.Tok.Name == ")" ? -1 : 0;
+                    break;
                 case LayoutCursor: list.Add(new Entry(null, row, i)); break;
                 case LayoutTemplate t:
                     foreach (var part in Forms[t.Type])
@@ -77,15 +82,16 @@ public static class Layout
                         int k = SlotOf(part);
                         if (k < 0) { list.Add(new Entry(new Tok(part), row, i)); continue; }
                         var slot = t.Slots[k];
-                        if (part.Length == 1) { Add(slot, list); continue; }
+                        if (part.Length == 1) { Add(slot, list, true); continue; }
                         bool show = !Simple(slot);
                         list.Add(new Entry(new Tok(show ? "(" : "", "("), row, i));
-                        Add(slot, list);
+                        Add(slot, list, true);
                         list.Add(new Entry(new Tok(show ? ")" : "", ")"), row, i));
                     }
                     break;
             }
         }
+        for (; inSlot && open > 0; open--) list.Add(new Entry(new Tok("", ")"), row, row.Items.Count));
     }
 
     internal static int SlotOf(string part) => part.Length == 1 && char.IsDigit(part[0]) ? part[0] - '0'
