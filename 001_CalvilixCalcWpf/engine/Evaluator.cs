@@ -170,7 +170,7 @@ internal sealed class Evaluator
             var a = f;
             switch (tok.Name)
             {
-                case "²": f = () => Chk(a() * a(), e); break;
+                case "²": f = () => Chk(Math.Pow(a(), 2), e); break;
                 case "³": f = () => Chk(Math.Pow(a(), 3), e); break;
                 case "⁻¹": f = () => Chk(1 / a(), e); break;
                 case "!" when signs > 0: return f;
@@ -388,8 +388,12 @@ internal sealed class Evaluator
         return s;
     }
 
-    private static double Dev(double[] a, int less) => a.Length - less < 1 ? double.NaN
-        : Math.Sqrt(a.Sum(x => (x - a.Average()) * (x - a.Average())) / (a.Length - less));
+    // σx (less = 0) and sx (less = 1)
+    private static double Dev(double[] a, int less)
+    {
+        double mean = a.Average();
+        return a.Length - less < 1 ? double.NaN : Math.Sqrt(a.Sum(x => (x - mean) * (x - mean)) / (a.Length - less));
+    }
 
     private static double Median(double[] a)
     {
