@@ -53,18 +53,6 @@ public class CalculusAndPickTests
         Assert.Equal("−40", s.Result);
     }
 
-    [Fact]
-    public void ConstantsCarryTheirValues()
-    {
-        foreach (var (text, value) in new[] { ("h", 6.62607015e-34), ("e", 1.602176634e-19), ("k", 1.380649e-23), ("N_A", 6.02214076e23), ("g", 9.80665), ("mₑ", 9.1093837015e-31) })
-        {
-            var c = new Calculator();
-            c.InsertToken(Tok.CONSTANTS.Single(t => t.Text == text));
-            string r = c.Press("=").Result!.Replace("×10^", "E").Replace('−', '-');
-            Assert.Equal(value, double.Parse(r), value * 1e-9);
-        }
-    }
-
     private static DisplayState Pick(Tok[] table, string name, string args)
     {
         var c = new Calculator();

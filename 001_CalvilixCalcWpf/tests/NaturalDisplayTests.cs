@@ -51,7 +51,7 @@ public class NaturalDisplayTests
     public void UpAndDownMoveBetweenNumeratorAndDenominator()
     {
         var c = new Calculator();
-        Assert.Equal("frac{√(3),|}", Boxes(c.Press("a⁄b √x 3 ▼").Layout!).Replace("sqrt{3}", "√(3)"));
+        Assert.Equal("frac{sqrt{3},|}", Boxes(c.Press("a⁄b √x 3 ▼").Layout!));   // from inside a √ too
         Assert.Equal("frac{|1,}", Boxes(new Calculator().Press("a⁄b 1 ▼ ▲").Layout!));
     }
 
