@@ -269,7 +269,7 @@ public sealed class Calculator
         Clear();
         line = root = cur = Copy(h.Row, false);
         pos = line.Items.Count;
-        (resValue, resExactOk, resView, resText, solveLR) = (h.Value, h.ExactOk, h.View, h.Text, h.SolveLR);
+        (resValue, resExactOk, resView, resText, solveLR, flip, engStep) = (h.Value, h.ExactOk, h.View, h.Text, h.SolveLR, false, 0);
         shown = true;
         histPos = p;
     }
