@@ -215,8 +215,22 @@ internal sealed class Evaluator
     private Func<double> Group()
     {
         var f = Sum();
-        if (!Eat(")") && i < t.Count) throw Err(SyntaxError);
+        Close();
         return f;
+    }
+
+    // A function's arguments, split at ",", then ")".
+    private List<Func<double>> Args()
+    {
+        var args = new List<Func<double>>();
+        do args.Add(Sum()); while (Eat(","));
+        Close();
+        return args;
+    }
+
+    private void Close()
+    {
+        if (!Eat(")") && i < t.Count) throw Err(SyntaxError);
     }
 
     private Func<double> Value()
@@ -241,9 +255,7 @@ internal sealed class Evaluator
         }
         if (Calculus.Contains(n)) return CalculusCall(e);
         if (!Funcs.TryGetValue(n, out var fn)) { i--; throw Err(SyntaxError); }
-        var args = new List<Func<double>>();
-        do args.Add(Sum()); while (Eat(","));
-        if (!Eat(")") && i < t.Count) throw Err(SyntaxError);
+        var args = Args();
         if (args.Count < fn.Min || args.Count > fn.Max) throw Err(SyntaxError, e);
         return () => Chk(fn.F(c, args.Select(a => a()).ToArray()), e);
     }
@@ -275,14 +287,12 @@ internal sealed class Evaluator
     private Func<double> CalculusCall(Layout.Entry e)
     {
         string n = e.Tok!.Name;
-        var body = Sum();
-        var args = new List<Func<double>>();
-        while (Eat(",")) args.Add(Sum());
-        if (!Eat(")") && i < t.Count) throw Err(SyntaxError);
-        if (args.Count != (n is "d/dx" or "lim" ? 1 : 2)) throw Err(SyntaxError, e);
+        var args = Args();
+        if (args.Count != (n is "d/dx" or "lim" ? 2 : 3)) throw Err(SyntaxError, e);
+        var body = args[0];
         return () =>
         {
-            double a = args[0](), b = args.Count > 1 ? args[1]() : 0, old = c.Vars["X"];
+            double a = args[1](), b = args.Count > 2 ? args[2]() : 0, old = c.Vars["X"];
             double f(double x) { c.Vars["X"] = x; return body(); }
             try
             {
