@@ -143,7 +143,7 @@ public sealed class Calculator
     {
         if (menu != null || error != null) return State_();
         bool op = tok.Factor != 0;     // a conversion applies to a result as Ans
-        if (shown) { Clear(); if (op) Put(new LayoutText(new Tok("Ans"))); }
+        if (shown) { Clear(); if (op) PutAns(); }
         Put(new LayoutText(tok));
         return State_();
     }
@@ -153,13 +153,7 @@ public sealed class Calculator
 
     private void Do(Key key, string label)
     {
-        if (error != null)
-        {
-            // only AC and the cursor leave an error: ◀ ▶ go back to where it is
-            if (label == "AC") Clear();
-            else if (label is "◀" or "▶") { error = null; cur = errRow; pos = errIdx; }
-            return;
-        }
+        if (error != null) { ErrorKey(label); return; }
         if (promptVars != null && label is not ("AC" or "=" or "DEL" or "◀" or "▶") && !Typed.ContainsKey(label)) return;
         switch (label)
         {
@@ -173,7 +167,7 @@ public sealed class Calculator
             case "INS": overwrite = !overwrite; return;
             case "MODE": case "SETUP": case "CLR": case "hyp": case "DRG▶": case "CONST": case "CONV": menu = label; return;
             case "STO": case "RCL": waitVar = label; return;
-            case "CLRv": foreach (var v in Vars.Keys.ToList()) Vars[v] = 0; return;
+            case "CLRv": ClearVars(); return;
             case "CALC": case "SOLVE": StartPrompt(label == "SOLVE"); return;
             case "M+": case "M−": Append(label); return;
             case "S⇔D": case "a b/c⇔d/c": case "ENG": case "←": case "FACT": OnResult(label); return;
@@ -182,10 +176,17 @@ public sealed class Calculator
         Type(label);
     }
 
+    // Only AC and the cursor leave an error: AC clears, ◀ ▶ go back to where the error is.
+    private void ErrorKey(string label)
+    {
+        if (label == "AC") Clear();
+        else if (label is "◀" or "▶") { error = null; cur = errRow; pos = errIdx; }
+    }
+
     private void Type(string label)
     {
         if (!Typed.TryGetValue(label, out var what)) return;
-        if (shown) { Clear(); if (AnsOps.Contains(label)) Put(new LayoutText(new Tok("Ans"))); }
+        if (shown) { Clear(); if (AnsOps.Contains(label)) PutAns(); }
         if (Linear || what.Tpl == null) { Put(new LayoutText(new Tok(what.Text, what.Name))); return; }
         var t = new LayoutTemplate(what.Tpl);
         // x², x³ and x⁻¹ are xʸ with the exponent filled in; the cursor stays after them
@@ -195,6 +196,8 @@ public sealed class Calculator
         foreach (char ch in fixedExp)
             t.Slots[0].Items.Add(new LayoutText(ch == '−' ? new Tok("−", "neg") : new Tok(ch.ToString())));
     }
+
+    private void PutAns() => Put(new LayoutText(new Tok("Ans")));
 
     private void Put(LayoutBox box)
     {
@@ -368,9 +371,14 @@ public sealed class Calculator
     // STO, M+ and M− end the line with their mark and evaluate it; after a result they act on Ans.
     private void Append(string mark)
     {
-        if (shown || line.IsEmpty) { Clear(); Put(new LayoutText(new Tok("Ans"))); }
+        if (shown || line.IsEmpty) { Clear(); PutAns(); }
         line.Items.Add(new LayoutText(new Tok(mark)));
         Equals(false);
+    }
+
+    private void ClearVars()
+    {
+        foreach (var v in Vars.Keys.ToList()) Vars[v] = 0;
     }
 
     internal double Store(string to, double v)
@@ -497,7 +505,7 @@ public sealed class Calculator
             case "SETUP2": if (d <= 2) Setup.Mixed = d == 1; else Setup.Comma = d == 4; break;
             case "CLR":
                 if (d != 2) Setup = new Setup();
-                if (d != 1) { foreach (var v in Vars.Keys.ToList()) Vars[v] = 0; Ans = PreAns = 0; }
+                if (d != 1) { ClearVars(); Ans = PreAns = 0; }
                 if (d == 3) history.Clear();
                 Clear();
                 break;
@@ -509,12 +517,7 @@ public sealed class Calculator
     private void EqnKey(Key key, string label)
     {
         int rows = eqn!.GetLength(0), cols = eqn.GetLength(1);
-        if (error != null)
-        {
-            if (label == "AC") Clear();
-            else if (label is "◀" or "▶") { error = null; cur = errRow; pos = errIdx; }
-            return;
-        }
+        if (error != null) { ErrorKey(label); return; }
         if (label == "MODE") { menu = label; return; }
         if (eqnX != null)
         {
