@@ -464,8 +464,8 @@ public sealed class Calculator
             for (int n = 0; n < 200 && !found; n++)
             {
                 double fx = F(r), h = 1e-6 * Math.Max(1, Math.Abs(r));
-                double next = r - fx / ((F(r + h) - F(r - h)) / (2 * h));
                 if (fx == 0) break;
+                double next = r - fx / ((F(r + h) - F(r - h)) / (2 * h));
                 if (!double.IsFinite(next)) { r = double.NaN; break; }
                 found = Math.Abs(next - r) <= 1e-14 * Math.Max(1, Math.Abs(r));
                 r = next;
