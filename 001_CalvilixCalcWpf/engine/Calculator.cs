@@ -335,13 +335,20 @@ public sealed class Calculator
         shown = true;
         flip = false;
         engStep = 0;
-        history.Add(new Past(Copy(line, false), Layout.Linear(line), ResultText(), resValue, resExactOk, resView, resText, solveLR));
+        history.Add(new Past(Copy(line, false), Layout.Linear(line), ResultText(out _), resValue, resExactOk, resView, resText, solveLR));
         histPos = history.Count - 1;
     }
 
-    private string ResultText() => resText ?? resView switch
+    // The result as shown; exact tells whether it is an exact form (found once: the search is not free).
+    private string ResultText(out bool exact)
     {
-        "exact" => Fmt.Exact(resValue, Setup.Mixed ^ flip) ?? Fmt.Dec(resValue, Setup),
+        string? form = resText == null && resView == "exact" ? Fmt.Exact(resValue, Setup.Mixed ^ flip) : null;
+        exact = form != null;
+        return resText ?? form ?? ViewText();
+    }
+
+    private string ViewText() => resView switch
+    {
         "dms" => Fmt.Dms(resValue, Setup),
         "eng" => Fmt.Eng(resValue, engStep, Setup),
         "fact" => Fmt.Factors(resValue) ?? "",
@@ -636,8 +643,8 @@ public sealed class Calculator
         }
         else if (shown)
         {
-            s.Result = ResultText();
-            s.ExactResult = resText == null && resView == "exact" && Fmt.Exact(resValue, Setup.Mixed) != null;
+            s.Result = ResultText(out bool exact);
+            s.ExactResult = exact;
             s.SolveLR = solveLR;
         }
         if (Setup.Display == SetupDisplay.MthIO && eqn == null) s.Layout = Copy(line, editing);
