@@ -48,6 +48,7 @@ public sealed class Calculator
     private double[,]? eqn;
     private int eqnRow, eqnCol, eqnShow;
     private double[]? eqnX;
+    private bool eqnSwitched;
 
     public Calculator()
     {
@@ -325,7 +326,7 @@ public sealed class Calculator
         if (Run(line, true) is not double v) return;
         resValue = v;
         resExactOk = !Inexact;
-        resText = pairText;
+        (resText, solveLR) = (pairText, null);
         resView = approx ? "dec" : DmsTyped ? "dms" : Setup.Display == SetupDisplay.MthIO && resExactOk ? "exact" : "dec";
         Shown();
     }
@@ -529,7 +530,8 @@ public sealed class Calculator
         if (eqnX != null)
         {
             if (label == "AC") eqnX = null;
-            else if (label is "▲" or "▼") eqnShow = Math.Clamp(eqnShow + (label == "▼" ? 1 : -1), 0, rows - 1);
+            else if (label is "▲" or "▼") (eqnShow, eqnSwitched) = (Math.Clamp(eqnShow + (label == "▼" ? 1 : -1), 0, rows - 1), false);
+            else if (label == "S⇔D") eqnSwitched = !eqnSwitched;
             return;
         }
         switch (label)
@@ -577,7 +579,7 @@ public sealed class Calculator
             }
         }
         eqnX = Enumerable.Range(0, n).Select(r => a[r, n] / a[r, r]).ToArray();
-        eqnShow = 0;
+        (eqnShow, eqnSwitched) = (0, false);
     }
 
     private LayoutRow Copy(LayoutRow row, bool cursor)
@@ -607,10 +609,10 @@ public sealed class Calculator
         return l;
     }
 
-    // An EQN solution or cell value: exact where MthIO has a form for it.
+    // An EQN solution: exact where MthIO has a form for it; S⇔D switches, as for a result.
     private string Show(double v, out bool exact)
     {
-        string? e = Setup.Display == SetupDisplay.MthIO ? Fmt.Exact(v, Setup.Mixed) : null;
+        string? e = (Setup.Display == SetupDisplay.MthIO) != eqnSwitched ? Fmt.Exact(v, Setup.Mixed) : null;
         exact = e != null;
         return e ?? Fmt.Dec(v, Setup);
     }

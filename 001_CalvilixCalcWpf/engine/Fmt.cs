@@ -42,7 +42,7 @@ internal static class Fmt
     {
         if (s.Format == "Fix" && Math.Abs(v) < 1e10)
         {
-            string f = Math.Round(Math.Abs(v), s.Digits, MidpointRounding.AwayFromZero).ToString("F" + s.Digits, Inv);
+            string f = Fixed(Math.Abs(v), s);
             return Signed(f.Any(c => c is >= '1' and <= '9') ? v : 0, f, s);
         }
         if (v == 0) return "0";
@@ -56,14 +56,19 @@ internal static class Fmt
         return Signed(v, sci ? Place(m, e, e, true) + Pow(e) : Place(m, e, 0, true), s);
     }
 
+    // n decimals, halves away from zero: 2.345 with Fix 2 gives "2.35"
+    private static string Fixed(double a, Setup s) => Math.Round(a, s.Digits, MidpointRounding.AwayFromZero).ToString("F" + s.Digits, Inv);
+
     /// <summary>ENG: the exponent on a multiple of 3, moved up 3 for each step (down for each
-    /// negative one). 12345 gives "12.345×10^3", one step up "0.012345×10^6".</summary>
+    /// negative one). 12345 gives "12.345×10^3", one step up "0.012345×10^6". The digits follow
+    /// the setting, as the result did: under Fix 2 "12.35×10^3", under Sci 3 "12.3×10^3".</summary>
     public static string Eng(double v, int step, Setup s)
     {
         if (v == 0) return "0";
-        var (d, x) = Digits(v, 10);
+        var (d, x) = Digits(v, s.Format == "Sci" && s.Digits > 0 ? s.Digits : s.Format == "Fix" ? 15 : 10);
         int e = (int)Math.Floor(x / 3.0) * 3 + 3 * step;
-        return Signed(v, Place(d, x, e, true) + Pow(e), s);
+        string m = Place(d, x, e, s.Format != "Sci");
+        return Signed(v, (s.Format == "Fix" ? Fixed(double.Parse(m, Inv), s) : m) + Pow(e), s);
     }
 
     /// <summary>The value rounded as the display shows it (Rnd).</summary>
@@ -136,7 +141,7 @@ internal static class Fmt
         return null;
     }
 
-    // The fraction p/q equal to a ≥ 0 to within 10^−14, with at most 10 digits in all,
+    // The fraction p/q equal to a > 0 to within 10^−14 of a, with at most 10 digits in all,
     // from the convergents of its continued fraction.
     private static (long P, long Q)? Rat(double a)
     {
@@ -146,7 +151,7 @@ internal static class Fmt
         {
             long f = (long)Math.Floor(r), p = f * p1 + p0, q = f * q1 + q0;
             if (p.ToString().Length + q.ToString().Length > 10) return null;
-            if (Math.Abs(a - (double)p / q) <= 1e-14 * Math.Max(1, a)) return (p, q);
+            if (Math.Abs(a - (double)p / q) <= 1e-14 * a) return (p, q);
             (p0, q0, p1, q1) = (p1, q1, p, q);
             if (r == f) return null;
             r = 1 / (r - f);

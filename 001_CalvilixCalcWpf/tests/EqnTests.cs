@@ -45,9 +45,11 @@ public class EqnTests
     [Fact]
     public void FractionalSolutionsAreExactInMthIO()
     {
-        var s = new Calculator().Press("MODE 2 1 3 = 0 = 1 = 0 = 1 = 1 = =");
+        var c = new Calculator();
+        var s = c.Press("MODE 2 1 3 = 0 = 1 = 0 = 1 = 1 = =");
         Assert.Equal("1/3", s.Result);
         Assert.True(s.ExactResult);
+        Assert.Equal("0.3333333333", c.Press("S⇔D").Result);
     }
 
     [Fact]

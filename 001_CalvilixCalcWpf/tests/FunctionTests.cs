@@ -111,6 +111,7 @@ public class FunctionTests
         Assert.Equal("12.345×10^3", c.Press("1 2 3 4 5 = ENG").Result);
         Assert.Equal("0.012345×10^6", c.Press("ENG").Result);
         Assert.Equal("12345×10^0", c.Press("SHIFT ENG SHIFT ENG").Result);
+        Assert.Equal("12.35×10^3", c.Press("SHIFT MODE 6 2 1 2 3 4 5 = ENG").Result);   // the digits follow Fix
     }
 
     [Fact]

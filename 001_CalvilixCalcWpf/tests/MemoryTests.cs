@@ -114,7 +114,8 @@ public class MemoryTests
         Assert.Equal("L−R=0", s.SolveLR);
         Assert.Equal("−1.414213562", c.Press("SHIFT CALC (−) 1 = ALPHA ) SHIFT =").Result);
         // a line without "=" is solved for 0
-        Assert.Equal("X=3", new Calculator().Press("ALPHA ) − 3 SHIFT CALC =").Result);
+        Assert.Equal("X=3", c.Press("AC ALPHA ) − 3 SHIFT CALC =").Result);
+        Assert.Null(c.Press("=").SolveLR);                           // a plain = shows no L−R
     }
 
     [Fact]

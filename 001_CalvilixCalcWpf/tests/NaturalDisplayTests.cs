@@ -105,6 +105,7 @@ public class NaturalDisplayTests
         Assert.Equal("0.6931471806", s.Result);
         Assert.False(s.ExactResult);
         Assert.False(Press("3 =").ExactResult);
+        Assert.Equal("7×10^−9", Press("7 ×10ˣ (−) 9 =").Result);    // not 1/142857142: a form must match to 10^−14 of the value
         Assert.Equal("0.6931471806", Press("ln 2 = S⇔D").Result);  // S⇔D has nothing to switch to
     }
 
