@@ -53,7 +53,7 @@ public static class Layout
     };
 
     /// <summary>The line as text, as LineIO would show it (what →Board sends).</summary>
-    public static string Linear(LayoutBox box) => string.Concat(Flatten(box).Select(e => e.Tok?.Text));
+    public static string Linear(LayoutBox box) => Text(Flatten(box));
 
     internal static List<Entry> Flatten(LayoutBox box)
     {
@@ -77,6 +77,7 @@ public static class Layout
                     break;
                 case LayoutCursor: list.Add(new Entry(null, row, i)); break;
                 case LayoutTemplate t:
+                    int start = list.Count;
                     foreach (var part in Forms[t.Type])
                     {
                         int k = SlotOf(part);
@@ -88,11 +89,24 @@ public static class Layout
                         Add(slot, list, true);
                         list.Add(new Entry(new Tok(show ? ")" : "", ")"), row, i));
                     }
+                    // A number beside a slot's digits would run into them: 2 and ½ read "2(1⌟2)",
+                    // not 21⌟2, and ⅓ then 5 "(1⌟3)5". The evaluator reads these brackets too.
+                    string own = Text(list.Skip(start)), right = string.Concat(row.Items.Skip(i + 1).Select(Linear));
+                    if (SlotOf(Forms[t.Type][0]) >= 0 && Joins(Text(list.Take(start)), own) || SlotOf(Forms[t.Type][^1]) >= 0 && Joins(own, right))
+                    {
+                        list.Insert(start, new Entry(new Tok("("), row, i));
+                        list.Add(new Entry(new Tok(")"), row, i));
+                    }
                     break;
             }
         }
         for (; inSlot && open > 0; open--) list.Add(new Entry(new Tok("", ")"), row, row.Items.Count));
     }
+
+    private static string Text(IEnumerable<Entry> entries) => string.Concat(entries.Select(e => e.Tok?.Text));
+
+    // whether text a ends and text b starts with a part of a number, so that the two run together
+    private static bool Joins(string a, string b) => a.Length > 0 && b.Length > 0 && "0123456789.ᴇ".Contains(a[^1]) && "0123456789.ᴇ".Contains(b[0]);
 
     internal static int SlotOf(string part) => part.Length == 1 && char.IsDigit(part[0]) ? part[0] - '0'
         : part.Length == 3 && part[0] == '[' ? part[1] - '0' : -1;

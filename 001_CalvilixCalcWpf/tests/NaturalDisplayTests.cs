@@ -63,13 +63,14 @@ public class NaturalDisplayTests
         Assert.Equal("5|", Boxes(new Calculator().Press("5 √x 4 ▶ DEL").Layout!));   // a template goes whole
     }
 
-    [Fact]
-    public void LinearBracketsOnlyCompoundSlots()
+    [Theory]
+    [InlineData("a⁄b 1 + 2 ▼ 3 ▶ + √x 2 =", "(1+2)⌟3+√(2)", "1+√2")]
+    [InlineData("2 a⁄b 1 ▼ 2 ▶ 3 =", "2(1⌟2)3", "3")]                    // numbers beside a template: not 21⌟23
+    public void LinearBracketsOnlyCompoundSlotsAndTemplatesThatNumbersTouch(string keys, string text, string result)
     {
-        var s = Press("a⁄b 1 + 2 ▼ 3 ▶ + √x 2");
-        Assert.Equal("(1+2)⌟3+√(2)", s.Input);
+        var s = Press(keys);
+        Assert.Equal((text, result), (s.Input, s.Result));
         Assert.Equal(s.Input, Layout.Linear(s.Layout!));
-        Assert.Equal("1", Press("a⁄b 1 + 2 ▼ 3 =").Result);
     }
 
     [Theory]
