@@ -404,14 +404,19 @@ public sealed class Calculator
         return v1;
     }
 
-    internal static double Unit(char angle) => angle == 'D' ? Math.PI / 180 : angle == 'G' ? Math.PI / 200 : 1;
+    // A turn in each unit: whole in degrees and grads, so a value there converts and reduces exactly.
+    internal static double Turn(char angle) => angle == 'D' ? 360 : angle == 'G' ? 400 : 2 * Math.PI;
+
+    internal static double Unit(char angle) => 2 * Math.PI / Turn(angle);
 
     internal double FromRad(double r) => r / Unit(Setup.Angle);
 
     /// <summary>sin, cos, tan (k = 0, 1, 2) in the current unit. Whole quarter turns are exact:
-    /// sin 180° is 0 rather than 1.2×10^−16, and tan 90° has no value.</summary>
+    /// sin 180° is 0 rather than 1.2×10^−16, and tan 90° has no value. Whole turns of degrees
+    /// and grads go first, so cos 10^9° is cos 280°.</summary>
     internal double Trig(double x, int k)
     {
+        if (Setup.Angle != 'R') x %= Turn(Setup.Angle);
         double q = Setup.Angle == 'D' ? x / 90 : Setup.Angle == 'G' ? x / 100 : x / (Math.PI / 2);
         if (q == Math.Floor(q) && Math.Abs(q) < 1e15)
         {
@@ -565,7 +570,7 @@ public sealed class Calculator
     {
         var a = (double[,])eqn!.Clone();
         int n = a.GetLength(0);
-        double size = a.Cast<double>().Max(Math.Abs);
+        double size = a.Cast<double>().Where((_, k) => k % (n + 1) < n).Max(Math.Abs);
         for (int col = 0; col < n; col++)
         {
             int p = Enumerable.Range(col, n - col).MaxBy(r => Math.Abs(a[r, col]));

@@ -179,9 +179,9 @@ internal sealed class Evaluator
                 case "^": i++; f = Bin(a, Group(), Pow, e); continue;
                 case "ˣ√": i++; f = Bin(a, Group(), (k, x) => Pow(x, 1 / k), e); continue;
                 case "deg": case "rad": case "grad":
-                    // a value in the marked unit, in the current one: 30° is π/6 in Rad
-                    double from = Calculator.Unit(tok.Name[0] == 'g' ? 'G' : char.ToUpperInvariant(tok.Name[0]));
-                    f = () => a() * from / Calculator.Unit(c.Setup.Angle);
+                    // a value in the marked unit, in the current one: 30° is π/6 in Rad, 100ᵍ is 90° in Deg
+                    double from = Calculator.Turn(tok.Name[0] == 'g' ? 'G' : char.ToUpperInvariant(tok.Name[0]));
+                    f = () => a() * Calculator.Turn(c.Setup.Angle) / from;
                     break;
                 case "dms":
                     // 1°30°0°: the numbers after the first mark count in minutes, then seconds
@@ -328,20 +328,26 @@ internal sealed class Evaluator
         return Simpson(f, a, m, fa, lm, fm, left, eps / 2, depth - 1) + Simpson(f, m, b, fm, rm, fb, right, eps / 2, depth - 1);
     }
 
-    // Five-point central difference, accurate to h⁴.
+    // Five-point central difference, accurate to h⁴. f must have a value at x itself: d/dx 1/X
+    // at 0 is a Math ERROR, not the slope between its two sides.
     private static double Derivative(Func<double, double> f, double x)
     {
+        f(x);
         double h = 1e-3 * Math.Max(1, Math.Abs(x));
         return (f(x - 2 * h) - 8 * f(x - h) + 8 * f(x + h) - f(x + 2 * h)) / (12 * h);
     }
 
     // The mean of both sides near x, extrapolated to h = 0; f(x) itself may be undefined, as
-    // (X²−1)÷(X−1) is at 1.
+    // (X²−1)÷(X−1) is at 1. Each side, extrapolated alone from h and from h/2, must settle on
+    // that value, or there is no limit: 1/X at 0 runs to +∞ on the right and −∞ on the left,
+    // 1/X² grows as h shrinks.
     private static double Limit(Func<double, double> f, double x)
     {
         double h = 1e-4 * Math.Max(1, Math.Abs(x));
         double g(double d) => (f(x + d) + f(x - d)) / 2;
-        return (4 * g(h / 2) - g(h)) / 3;
+        double side(double d) => 2 * f(x + d / 2) - f(x + d);
+        double v = (4 * g(h / 2) - g(h)) / 3;
+        return new[] { h, h / 2, -h, -h / 2 }.All(d => Math.Abs(side(d) - v) <= 1e-6 * Math.Max(1, Math.Abs(v))) ? v : double.NaN;
     }
 
     public static double Pow(double x, double y)
@@ -387,8 +393,13 @@ internal sealed class Evaluator
         => !Whole(x) || !Whole(n) || x < 0 || x > n || p < 0 || p > 1 ? double.NaN
             : Choose(n, x, false) * Math.Pow(p, x) * Math.Pow(1 - p, n - x);
 
+    // e^−λ·λ^x/x! in logs, so that neither λ^x nor x! overflows: PoissonPD(70,70) is 0.04762599172.
     private static double Poisson(double x, double l)
-        => !Whole(x) || x < 0 || l <= 0 ? double.NaN : Math.Exp(-l + x * Math.Log(l)) / Factorial(Math.Min(x, 170));
+        => !Whole(x) || x < 0 || l <= 0 ? double.NaN : Math.Exp(-l + x * Math.Log(l) - LogFactorial(x));
+
+    // ln x!: summed below 20, above by Stirling's series, whose error there is under 10^−12
+    private static double LogFactorial(double x) => x < 20 ? Enumerable.Range(2, Math.Max(0, (int)x - 1)).Sum(k => Math.Log(k))
+        : x * Math.Log(x) - x + Math.Log(2 * Math.PI * x) / 2 + 1 / (12 * x) - 1 / (360 * x * x * x) + 1 / (1260 * Math.Pow(x, 5));
 
     private static double Cumulative(double x, Func<double, double> pd)
     {

@@ -28,6 +28,9 @@ public class CalculusAndPickTests
     [InlineData("SHIFT logₐb ALPHA ) ▶ 1 ▶ 0 . 5 =")]                         // Σ over a non-whole bound
     [InlineData("SHIFT logₐb ALPHA ) ▶ 3 ▶ 1 =")]                             // or a reversed one
     [InlineData("∫dx ALPHA ) x⁻¹ ▶ 0 ▶ 1 =")]                                 // 1/X at 0
+    [InlineData("SHIFT ∫dx a⁄b 1 ▼ ALPHA ) ▶ ▶ 0 =")]                         // d/dx where 1/X has no value
+    [InlineData("ALPHA 9 a⁄b 1 ▼ ALPHA ) ▶ ▶ 0 =")]                           // lim 1/X: the sides part
+    [InlineData("ALPHA 9 a⁄b 1 ▼ ALPHA ) x² ▶ ▶ 0 =")]                        // lim 1/X²: no side settles
     public void CalculusDomainErrors(string keys) => Assert.Equal("Math ERROR", Press(keys).Error);
 
     [Fact]
@@ -77,6 +80,7 @@ public class CalculusAndPickTests
     [InlineData("BinomPD", "2 SHIFT ) 5 SHIFT ) 0 . 5 ) =", "5/16")]
     [InlineData("BinomCD", "2 SHIFT ) 5 SHIFT ) 0 . 5 ) =", "1/2")]
     [InlineData("PoissonPD", "2 SHIFT ) 3 ) =", "0.2240418077")]
+    [InlineData("PoissonPD", "7 0 SHIFT ) 7 0 ) =", "0.04762599172")]                    // past x!'s 69
     [InlineData("PoissonCD", "2 SHIFT ) 3 ) =", "0.4231900811")]
     public void Distributions(string name, string args, string result) => Assert.Equal(result, Pick(Tok.DISTR, name, args).Result);
 

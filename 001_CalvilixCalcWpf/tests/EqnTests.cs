@@ -60,5 +60,6 @@ public class EqnTests
         Assert.Equal("Math ERROR", s.Error);
         Assert.Null(s.EqnCells);
         Assert.Equal(new[] { "2", "4", "6" }, c.Press("AC").EqnCells![1]);
+        Assert.Equal("1×10^12", c.Press("MODE 2 1 1 = 0 = 1 ×10ˣ 1 2 = 0 = 1 = 1 = =").Result);   // a large constant is no reason
     }
 }

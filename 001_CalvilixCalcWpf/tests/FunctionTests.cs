@@ -26,6 +26,7 @@ public class FunctionTests
     [InlineData("SHIFT MODE 2 SHIFT log 2 ) + SHIFT ln 0 ) + 3 SHIFT xʸ 8 ) =", "103")]  // LineIO forms
     [InlineData("SHIFT MODE 4 SHIFT cos (−) 1 ) =", "π")]
     [InlineData("SHIFT MODE 5 SHIFT sin 1 ) =", "100")]
+    [InlineData("cos 1 ×10ˣ 9 =", "0.1736481777")]                 // cos 280°: whole turns go first
     public void FunctionValues(string keys, string result) => Assert.Equal(result, Press(keys).Result);
 
     [Theory]
@@ -121,6 +122,7 @@ public class FunctionTests
         Assert.Equal(new[] { "1:°", "2:ʳ", "3:ᵍ" }, c.Press("SHIFT ×10ˣ SHIFT Ans").Menu);
         Assert.Equal("180", c.Press("2 =").Result);
         Assert.Equal("90", c.Press("1 0 0 SHIFT Ans 3 =").Result);
+        Assert.Equal("0", c.Press("cos 1 0 0 SHIFT Ans 3 ) =").Result);   // exactly 90°
         Assert.Equal("π/6", Press("SHIFT MODE 4 3 0 SHIFT Ans 1 =").Result);
     }
 
