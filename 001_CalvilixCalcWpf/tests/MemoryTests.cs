@@ -57,7 +57,7 @@ public class MemoryTests
         c.Press("SHIFT MODE 6 2 SHIFT 9 2");
         Assert.Contains("FIX", c.State_().Indicators);               // Memory keeps the setup
         Assert.Equal("0.00", c.Press("ALPHA cos + Ans =").Result);
-        Assert.Single(c.History().Where(h => h[0] == "E+Ans"));
+        Assert.Single(c.History(), h => h[0] == "E+Ans");
         c.Press("SHIFT 9 3");
         Assert.Empty(c.History());
         Assert.DoesNotContain("FIX", c.State_().Indicators);
