@@ -91,8 +91,10 @@ public static class Layout
                     }
                     // A number beside a slot's digits would run into them: 2 and ½ read "2(1⌟2)",
                     // not 21⌟2, and ⅓ then 5 "(1⌟3)5". The evaluator reads these brackets too.
-                    string own = Text(list.Skip(start)), right = string.Concat(row.Items.Skip(i + 1).Select(Linear));
-                    if (SlotOf(Forms[t.Type][0]) >= 0 && Joins(Text(list.Take(start)), own) || SlotOf(Forms[t.Type][^1]) >= 0 && Joins(own, right))
+                    string own = Text(list.Skip(start));
+                    string left = list.Take(start).Select(e => e.Tok?.Text).LastOrDefault(x => x is { Length: > 0 }) ?? "";
+                    string right = row.Items.Skip(i + 1).Select(Linear).FirstOrDefault(x => x.Length > 0) ?? "";
+                    if (SlotOf(Forms[t.Type][0]) >= 0 && Joins(left, own) || SlotOf(Forms[t.Type][^1]) >= 0 && Joins(own, right))
                     {
                         list.Insert(start, new Entry(new Tok("("), row, i));
                         list.Add(new Entry(new Tok(")"), row, i));
