@@ -90,11 +90,14 @@ public static class Layout
                         list.Add(new Entry(new Tok(show ? ")" : "", ")"), row, i));
                     }
                     // A number beside a slot's digits would run into them: 2 and ½ read "2(1⌟2)",
-                    // not 21⌟2, and ⅓ then 5 "(1⌟3)5". The evaluator reads these brackets too.
+                    // not 21⌟2, and ⅓ then 5 "(1⌟3)5". A sign that applies to the value before it
+                    // takes the whole fraction, as it takes a √: ⅔ then x² reads "(2⌟3)^(2)", 4/9.
+                    // The evaluator reads these brackets too.
                     string own = Text(list.Skip(start));
                     string left = list.Take(start).Select(e => e.Tok?.Text).LastOrDefault(x => x is { Length: > 0 }) ?? "";
-                    string right = row.Items.Skip(i + 1).Select(Linear).FirstOrDefault(x => x.Length > 0) ?? "";
-                    if (SlotOf(Forms[t.Type][0]) >= 0 && Joins(left, own) || SlotOf(Forms[t.Type][^1]) >= 0 && Joins(own, right))
+                    var next = row.Items.Skip(i + 1).SelectMany(Flatten).Select(e => e.Tok).FirstOrDefault(x => x is { Text.Length: > 0 });
+                    bool postfix = next != null && (Postfix.Contains(next.Name) || next.Factor != 0);
+                    if (SlotOf(Forms[t.Type][0]) >= 0 && Joins(left, own) || SlotOf(Forms[t.Type][^1]) >= 0 && (Joins(own, next?.Text ?? "") || postfix))
                     {
                         list.Insert(start, new Entry(new Tok("("), row, i));
                         list.Add(new Entry(new Tok(")"), row, i));
@@ -104,6 +107,9 @@ public static class Layout
         }
         for (; inSlot && open > 0; open--) list.Add(new Entry(new Tok("", ")"), row, row.Items.Count));
     }
+
+    // what applies to the value before it (the evaluator's postfix signs, and a CONV)
+    private static readonly HashSet<string> Postfix = new() { "²", "³", "⁻¹", "!", "%", "^", "ˣ√", "deg", "rad", "grad", "dms" };
 
     private static string Text(IEnumerable<Entry> entries) => string.Concat(entries.Select(e => e.Tok?.Text));
 

@@ -66,6 +66,7 @@ public class NaturalDisplayTests
     [Theory]
     [InlineData("a⁄b 1 + 2 ▼ 3 ▶ + √x 2 =", "(1+2)⌟3+√(2)", "1+√2")]
     [InlineData("2 a⁄b 1 ▼ 2 ▶ 3 =", "2(1⌟2)3", "3")]                    // numbers beside a template: not 21⌟23
+    [InlineData("a⁄b 2 ▼ 3 ▶ x² =", "(2⌟3)^(2)", "4/9")]                 // x² squares the whole fraction
     public void LinearBracketsOnlyCompoundSlotsAndTemplatesThatNumbersTouch(string keys, string text, string result)
     {
         var s = Press(keys);
