@@ -329,23 +329,39 @@ internal sealed class Evaluator
     }
 
     // Five-point central difference, accurate to h⁴. f must have a value at x itself: d/dx 1/X
-    // at 0 is a Math ERROR, not the slope between its two sides.
+    // at 0 is a Math ERROR, not the slope between its two sides. Near 0 a curve such as 1/X bends
+    // within a step of 10⁻³, or √X at 0.0001 has no value a step away, while a smaller step rounds
+    // more where f is large beside its slope (cos X at 0.0001). So the steps go by tenths from
+    // 10⁻³·max(1,|x|) down to 10⁻³·|x|, and the one that agrees best with a tenth of it wins.
     private static double Derivative(Func<double, double> f, double x)
     {
         f(x);
-        double h = 1e-3 * Math.Max(1, Math.Abs(x));
-        return (f(x - 2 * h) - 8 * f(x - h) + 8 * f(x + h) - f(x + 2 * h)) / (12 * h);
+        double slope(double h)
+        {
+            try { return (f(x - 2 * h) - 8 * f(x - h) + 8 * f(x + h) - f(x + 2 * h)) / (12 * h); }
+            catch (Error) { return double.NaN; }
+        }
+        double top = 1e-3 * Math.Max(1, Math.Abs(x)), low = x == 0 ? top : 1e-3 * Math.Abs(x);
+        double best = double.NaN, miss = double.PositiveInfinity;
+        for (double h = top; h >= low * 0.999; h /= 10)
+        {
+            double v = slope(h), m = Math.Abs(v - slope(h / 10));
+            if (m < miss) (best, miss) = (v, m);
+        }
+        return best;
     }
 
     // The mean of both sides near x, extrapolated to h = 0; f(x) itself may be undefined, as
-    // (X²−1)÷(X−1) is at 1. Each side, extrapolated alone from h and from h/2, must settle on
-    // that value, or there is no limit: 1/X at 0 runs to +∞ on the right and −∞ on the left,
-    // 1/X² grows as h shrinks.
+    // (X²−1)÷(X−1) is at 1. The step is 10⁻⁴ of |x| (of 1 at 0), so that it stays small beside
+    // a point near 0: lim 1/X at 0.01 steps by 10⁻⁶. Each side, extrapolated alone from d, d/2
+    // and d/4 past its slope and its bend (the terms in d and d², which for e^(20X) at 1 are
+    // large), must settle on that value, or there is no limit: 1/X at 0 runs to +∞ on the right
+    // and −∞ on the left, 1/X² grows as h shrinks.
     private static double Limit(Func<double, double> f, double x)
     {
-        double h = 1e-4 * Math.Max(1, Math.Abs(x));
+        double h = 1e-4 * (x == 0 ? 1 : Math.Abs(x));
         double g(double d) => (f(x + d) + f(x - d)) / 2;
-        double side(double d) => 2 * f(x + d / 2) - f(x + d);
+        double side(double d) => (8 * f(x + d / 4) - 6 * f(x + d / 2) + f(x + d)) / 3;
         double v = (4 * g(h / 2) - g(h)) / 3;
         return new[] { h, h / 2, -h, -h / 2 }.All(d => Math.Abs(side(d) - v) <= 1e-6 * Math.Max(1, Math.Abs(v))) ? v : double.NaN;
     }

@@ -13,6 +13,10 @@ public class CalculusAndPickTests
     [InlineData("ALPHA logₐb ALPHA ) ▶ 1 ▶ 5 =", "120")]
     [InlineData("ALPHA 9 ( ALPHA ) x² − 1 ) ÷ ( ALPHA ) − 1 ) ▶ 1 =", "2")]   // undefined at 1 itself
     [InlineData("SHIFT MODE 4 ∫dx sin ALPHA ) ▶ 0 ▶ SHIFT ×10ˣ ÷ 2 =", "1")]  // sin( closes at the slot's end
+    [InlineData("ALPHA 9 a⁄b 1 ▼ ALPHA ) ▶ ▶ 0 . 0 1 =", "100")]             // a step small beside the point
+    [InlineData("ALPHA 9 SHIFT ln 2 0 ALPHA ) ▶ ▶ 1 =", "485165195.4")]        // each side past its bend
+    [InlineData("SHIFT ∫dx √x ALPHA ) ▶ ▶ 0 . 0 0 0 1 =", "50")]              // steps that stay where √X has values
+    [InlineData("SHIFT ∫dx ALPHA ) x² + 1 ▶ 0 . 0 0 1 =", "2×10^−3")]         // and a larger one where f does not bend
     [InlineData("SHIFT MODE 2 ∫dx ALPHA ) x² SHIFT ) 0 SHIFT ) 3 ) + SHIFT logₐb ALPHA ) SHIFT ) 1 SHIFT ) 4 ) =", "19")]
     public void CalculusValues(string keys, string result) => Assert.Equal(result, Press(keys).Result);
 
