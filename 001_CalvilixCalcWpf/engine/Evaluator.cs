@@ -342,11 +342,12 @@ internal sealed class Evaluator
             catch (Error) { return double.NaN; }
         }
         double top = 1e-3 * Math.Max(1, Math.Abs(x)), low = x == 0 ? top : 1e-3 * Math.Abs(x);
-        double best = double.NaN, miss = double.PositiveInfinity;
+        double best = double.NaN, miss = double.PositiveInfinity, v = slope(top);
         for (double h = top; h >= low * 0.999; h /= 10)
         {
-            double v = slope(h), m = Math.Abs(v - slope(h / 10));
+            double next = slope(h / 10), m = Math.Abs(v - next);
             if (m < miss) (best, miss) = (v, m);
+            v = next;
         }
         return best;
     }
