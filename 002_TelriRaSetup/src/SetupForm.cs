@@ -73,6 +73,8 @@ namespace TelriRa.Setup
       };
       close.Click += (s, e) => Close();
       Controls.Add(close);
+      // While Close is disabled (mid-install), the title-bar close box and Alt+F4 are refused too.
+      FormClosing += (s, e) => { if (!close.Enabled) e.Cancel = true; };
       // Enter triggers Install, Update or Launch, whichever the main button shows.
       AcceptButton = action;
     }
