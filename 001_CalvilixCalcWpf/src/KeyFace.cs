@@ -100,8 +100,9 @@ internal sealed class KeyFace : Grid
             // Either test counts as over. The rect check uses the key's own bounds, so letting go
             // off the key does not fire.
             bool over = IsMouseOver || new Rect(RenderSize).Contains(e.GetPosition(this));
-            ReleaseMouseCapture();
+            // Read before the release: ReleaseMouseCapture raises LostMouseCapture, which lifts the key.
             bool fire = pressed && over;
+            ReleaseMouseCapture();
             SetPressed(false);
             if (fire)
             {
