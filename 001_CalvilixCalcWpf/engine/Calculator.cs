@@ -109,18 +109,18 @@ public sealed class Calculator
     {
         var keys = labels.Split(' ').Select(l => Key.ByLabel(l) ?? throw new ArgumentException("No key has the label " + l, nameof(labels))).ToList();
         keys.ForEach(k => Press(k));
-        return State_();
+        return State();
     }
 
     public DisplayState Press(Key key)
     {
         appAction = null;
-        if (key == Key.ON) { off = shift = alpha = false; menu = waitVar = null; Clear(); return State_(); }
-        if (off) return State_();
-        if (key == Key.SHIFT) { shift = !shift; alpha = false; return State_(); }
-        if (key == Key.ALPHA) { alpha = !alpha; shift = false; return State_(); }
+        if (key == Key.ON) { off = shift = alpha = false; menu = waitVar = null; Clear(); return State(); }
+        if (off) return State();
+        if (key == Key.SHIFT) { shift = !shift; alpha = false; return State(); }
+        if (key == Key.ALPHA) { alpha = !alpha; shift = false; return State(); }
         string label = shift ? key.Shift : alpha ? key.Alpha : key.Main;
-        if (menu != null) { shift = alpha = false; MenuKey(key.Main); return State_(); }
+        if (menu != null) { shift = alpha = false; MenuKey(key.Main); return State(); }
         if (waitVar != null)
         {
             // STO or RCL, then the key that bears a variable's purple letter
@@ -129,24 +129,24 @@ public sealed class Calculator
             shift = alpha = false;
             if (IsVar(key.Alpha) && w == "STO") Append("→" + key.Alpha);
             else if (IsVar(key.Alpha)) { Clear(); Put(new LayoutText(new Tok(key.Alpha))); Equals(false); }
-            return State_();
+            return State();
         }
-        if (label.Length == 0) return State_();   // no print of that colour: nothing happens
+        if (label.Length == 0) return State();   // no print of that colour: nothing happens
         shift = alpha = false;
         if (AppActions.TryGetValue(label, out var app)) appAction = app;
         else if (eqn != null) EqnKey(key, label);
         else Do(key, label);
-        return State_();
+        return State();
     }
 
     /// <summary>Inserts a pick (CONST, CONV, STAT, DISTR) at the cursor.</summary>
     public DisplayState InsertToken(Tok tok)
     {
-        if (menu != null || error != null) return State_();
+        if (menu != null || error != null) return State();
         bool op = tok.Factor != 0;     // a conversion applies to a result as Ans
         if (shown) { Clear(); if (op) PutAns(); }
         Put(new LayoutText(tok));
-        return State_();
+        return State();
     }
 
     /// <summary>The calculations so far, oldest first, each { input, result }.</summary>
@@ -622,7 +622,7 @@ public sealed class Calculator
         return e ?? Fmt.Dec(v, Setup);
     }
 
-    public DisplayState State_()
+    public DisplayState State()
     {
         var s = new DisplayState { Off = off, AppAction = appAction, Indicators = Indicators(), Input = Layout.Linear(line) };
         if (menu != null) { s.Menu = Menus[menu].ToList(); return s; }

@@ -137,7 +137,7 @@ namespace Calvilix.Calc.Wpf
             {
                 // The engine's OFF left it switched off; pressing ON makes the reopened panel
                 // usable at once.
-                if (IsVisible && engine.State_().Off) Update(engine.Press(Key.ON));
+                if (IsVisible && engine.State().Off) Update(engine.Press(Key.ON));
                 ShownChanged?.Invoke(IsVisible);
                 // Deferred to Loaded priority so layout has run and ActualWidth is set when
                 // KeepInside measures.
@@ -166,7 +166,7 @@ namespace Calvilix.Calc.Wpf
             double s = LoadScale();
             scale.ScaleX = scale.ScaleY = s;
 
-            Update(engine.State_());
+            Update(engine.State());
         }
 
         private static System.Windows.Media.Color Rgb(uint argb)
@@ -708,7 +708,7 @@ namespace Calvilix.Calc.Wpf
             // because Update follows.
             engine.Press(Key.AC);
             // A cancelled choice (negative index) shows the state left after AC.
-            Update(idx >= 0 ? engine.InsertToken(toks[idx]) : engine.State_());
+            Update(idx >= 0 ? engine.InsertToken(toks[idx]) : engine.State());
         }
 
         private void ShowHistory()
@@ -723,7 +723,7 @@ namespace Calvilix.Calc.Wpf
             if (i < 0) return;
             // recall the history item with UP keys
             engine.Press(Key.AC);
-            DisplayState s = engine.State_();
+            DisplayState s = engine.State();
             // k runs from 0 to i, giving i + 1 UP presses. The newest entry (i = 0) takes one
             // press.
             for (int k = 0; k <= i; k++) s = engine.Press(Key.UP);

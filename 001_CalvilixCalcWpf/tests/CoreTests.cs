@@ -91,7 +91,7 @@ public class CoreTests
         Assert.Contains("A", s.Indicators);
         Assert.DoesNotContain("S", s.Indicators);
         Assert.Equal("A", c.Press("(−)").Input);                   // the purple print
-        Assert.Equal(new[] { "D", "Math" }, c.State_().Indicators);
+        Assert.Equal(new[] { "D", "Math" }, c.State().Indicators);
     }
 
     [Fact]
@@ -132,6 +132,6 @@ public class CoreTests
         Assert.Null(Key.ByLabel("sin⁻¹"));                         // a gold print is no key's label
         var c = new Calculator();
         Assert.Throws<ArgumentException>(() => c.Press("1 + nope"));
-        Assert.Equal("", c.State_().Input);                         // nothing was pressed
+        Assert.Equal("", c.State().Input);                          // nothing was pressed
     }
 }

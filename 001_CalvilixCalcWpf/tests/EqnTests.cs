@@ -39,7 +39,7 @@ public class EqnTests
         Assert.Equal((1, 3), (s.EqnRow, s.EqnCol));
         Assert.Equal("2", c.Press("=").Result);
         Assert.Equal("3", c.Press("▼").Result);
-        Assert.Equal(("Z=", "−1"), (c.Press("▼").Input, c.State_().Result));
+        Assert.Equal(("Z=", "−1"), (c.Press("▼").Input, c.State().Result));
     }
 
     [Fact]

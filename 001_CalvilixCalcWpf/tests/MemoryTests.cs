@@ -40,7 +40,7 @@ public class MemoryTests
     {
         var c = new Calculator();
         c.Press("4 SHIFT RCL sin 4 SHIFT RCL M+");
-        Assert.Contains("M", c.State_().Indicators);
+        Assert.Contains("M", c.State().Indicators);
         var s = c.Press("ALPHA RCL");
         Assert.DoesNotContain("M", s.Indicators);
         Assert.Equal("0", c.Press("ALPHA sin =").Result);
@@ -55,12 +55,12 @@ public class MemoryTests
         Assert.Equal(SetupDisplay.MthIO, c.Setup.Display);
         Assert.Equal("8", c.Press("ALPHA cos =").Result);            // Setup keeps the memory
         c.Press("SHIFT MODE 6 2 SHIFT 9 2");
-        Assert.Contains("FIX", c.State_().Indicators);               // Memory keeps the setup
+        Assert.Contains("FIX", c.State().Indicators);                // Memory keeps the setup
         Assert.Equal("0.00", c.Press("ALPHA cos + Ans =").Result);
         Assert.Single(c.History(), h => h[0] == "E+Ans");
         c.Press("SHIFT 9 3");
         Assert.Empty(c.History());
-        Assert.DoesNotContain("FIX", c.State_().Indicators);
+        Assert.DoesNotContain("FIX", c.State().Indicators);
     }
 
     [Fact]
