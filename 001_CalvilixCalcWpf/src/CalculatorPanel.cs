@@ -29,63 +29,63 @@ namespace Calvilix.Calc.Wpf
         private static readonly Brush AlphaLabel = CalcDisplay.Frozen(0xFF7A4BC4);
 
         // engine key, main print
-        private sealed class K
+        private sealed class PanelKey
         {
             public readonly Key Key;          // null = local key (only →Board)
             public readonly string Main, Shift, Alpha;
             public readonly int Style;        // 0 function, 1 number, 2 shift, 3 alpha, 4 orange
             public KeyFace View;              // set when built
-            public K(Key key, string main, string shift, string alpha, int style)
+            public PanelKey(Key key, string main, string shift, string alpha, int style)
             { Key = key; Main = main; Shift = shift; Alpha = alpha; Style = style; }
         }
 
-        private static K Kk(Key key, string main, string shift, string alpha) => new K(key, main, shift, alpha, 0);
-        private static K N(Key key, string main, string shift, string alpha) => new K(key, main, shift, alpha, 1);
-        private readonly K board = new K(null, "→Board", "", "", 0);
+        private static PanelKey Fn(Key key, string main, string shift, string alpha) => new PanelKey(key, main, shift, alpha, 0);
+        private static PanelKey Num(Key key, string main, string shift, string alpha) => new PanelKey(key, main, shift, alpha, 1);
+        private readonly PanelKey board = new PanelKey(null, "→Board", "", "", 0);
 
         // four key pairs around the D-pad (columns 2–3)
-        private K[] PadKeys() => new[]
+        private PanelKey[] PadKeys() => new[]
         {
-            new K(Key.SHIFT, "SHIFT", "", "", 2),
-            new K(Key.ALPHA, "ALPHA", "", "", 3),
-            Kk(Key.MODE, "MODE", "SETUP", ""),
+            new PanelKey(Key.SHIFT, "SHIFT", "", "", 2),
+            new PanelKey(Key.ALPHA, "ALPHA", "", "", 3),
+            Fn(Key.MODE, "MODE", "SETUP", ""),
             board,
-            Kk(Key.CALC, "CALC", "SOLVE", "="),      // ALPHA CALC = : type equation sign
-            Kk(Key.INTEGRAL, "∫dx", "d/dx", ":"),    // menus: extra functions
-            Kk(Key.XINV, "x⁻¹", "x!", ""),
-            Kk(Key.LOGAB, "logₐb", "Σ", "Π"),
+            Fn(Key.CALC, "CALC", "SOLVE", "="),      // ALPHA CALC = : type equation sign
+            Fn(Key.INTEGRAL, "∫dx", "d/dx", ":"),    // menus: extra functions
+            Fn(Key.XINV, "x⁻¹", "x!", ""),
+            Fn(Key.LOGAB, "logₐb", "Σ", "Π"),
         };
 
-        private static K[][] TopRows() => new[] {
-            new[] { Kk(Key.FRAC, "a⁄b", "ab⁄c", "mod"), Kk(Key.SQRT, "√x", "∛x", ""),
-                    Kk(Key.SQUARE, "x²", "x³", ""), Kk(Key.POW, "xʸ", "ʸ√x", ""),
-                    Kk(Key.LOG, "log", "10ˣ", ""), Kk(Key.LN, "ln", "eˣ", "") },
-            new[] { Kk(Key.NEG, "(−)", "", "A"), Kk(Key.DMS, "°′″", "FACT", "B"),
-                    Kk(Key.HYP, "hyp", "Abs", "C"), Kk(Key.SIN, "sin", "sin⁻¹", "D"),
-                    Kk(Key.COS, "cos", "cos⁻¹", "E"), Kk(Key.TAN, "tan", "tan⁻¹", "F") },
-            new[] { Kk(Key.RCL, "RCL", "STO", "CLRv"), Kk(Key.ENG, "ENG", "←", ""),
-                    Kk(Key.LPAREN, "(", "%", ""), Kk(Key.RPAREN, ")", ",", "X"),
-                    Kk(Key.SD, "S⇔D", "a b/c⇔d/c", "Y"), Kk(Key.MPLUS, "M+", "M−", "M") },
+        private static PanelKey[][] TopRows() => new[] {
+            new[] { Fn(Key.FRAC, "a⁄b", "ab⁄c", "mod"), Fn(Key.SQRT, "√x", "∛x", ""),
+                    Fn(Key.SQUARE, "x²", "x³", ""), Fn(Key.POW, "xʸ", "ʸ√x", ""),
+                    Fn(Key.LOG, "log", "10ˣ", ""), Fn(Key.LN, "ln", "eˣ", "") },
+            new[] { Fn(Key.NEG, "(−)", "", "A"), Fn(Key.DMS, "°′″", "FACT", "B"),
+                    Fn(Key.HYP, "hyp", "Abs", "C"), Fn(Key.SIN, "sin", "sin⁻¹", "D"),
+                    Fn(Key.COS, "cos", "cos⁻¹", "E"), Fn(Key.TAN, "tan", "tan⁻¹", "F") },
+            new[] { Fn(Key.RCL, "RCL", "STO", "CLRv"), Fn(Key.ENG, "ENG", "←", ""),
+                    Fn(Key.LPAREN, "(", "%", ""), Fn(Key.RPAREN, ")", ",", "X"),
+                    Fn(Key.SD, "S⇔D", "a b/c⇔d/c", "Y"), Fn(Key.MPLUS, "M+", "M−", "M") },
         };
 
         // dark number keys; DEL/AC orange
-        private static K[][] NumRows() => new[] {
-            new[] { N(Key.D7, "7", "CONST", ""), N(Key.D8, "8", "CONV", ""),
-                    N(Key.D9, "9", "CLR", "lim"), new K(Key.DEL, "DEL", "INS", "", 4),
-                    new K(Key.AC, "AC", "OFF", "", 4) },
-            new[] { N(Key.D4, "4", "", ""), N(Key.D5, "5", "", ""), N(Key.D6, "6", "HELP", "PASTE"),
-                    N(Key.MUL, "×", "nPr", "GCD"), N(Key.DIV, "÷", "nCr", "LCM") },
-            new[] { N(Key.D1, "1", "STAT", ""), N(Key.D2, "2", "", ""), N(Key.D3, "3", "", "DISTR"),
-                    N(Key.ADD, "+", "Pol", "Ceil"), N(Key.SUB, "−", "Rec", "Floor") },
-            new[] { N(Key.D0, "0", "Rnd", "COPY"), N(Key.DOT, ".", "Ran#", "RanInt"),
-                    N(Key.EXP, "×10ˣ", "π", "e"), N(Key.ANS, "Ans", "DRG▶", "PreAns"),
-                    N(Key.EQ, "=", "≈", "History") },
+        private static PanelKey[][] NumRows() => new[] {
+            new[] { Num(Key.D7, "7", "CONST", ""), Num(Key.D8, "8", "CONV", ""),
+                    Num(Key.D9, "9", "CLR", "lim"), new PanelKey(Key.DEL, "DEL", "INS", "", 4),
+                    new PanelKey(Key.AC, "AC", "OFF", "", 4) },
+            new[] { Num(Key.D4, "4", "", ""), Num(Key.D5, "5", "", ""), Num(Key.D6, "6", "HELP", "PASTE"),
+                    Num(Key.MUL, "×", "nPr", "GCD"), Num(Key.DIV, "÷", "nCr", "LCM") },
+            new[] { Num(Key.D1, "1", "STAT", ""), Num(Key.D2, "2", "", ""), Num(Key.D3, "3", "", "DISTR"),
+                    Num(Key.ADD, "+", "Pol", "Ceil"), Num(Key.SUB, "−", "Rec", "Floor") },
+            new[] { Num(Key.D0, "0", "Rnd", "COPY"), Num(Key.DOT, ".", "Ran#", "RanInt"),
+                    Num(Key.EXP, "×10ˣ", "π", "e"), Num(Key.ANS, "Ans", "DRG▶", "PreAns"),
+                    Num(Key.EQ, "=", "≈", "History") },
         };
 
         private readonly Window owner;
         private readonly bool floating;
         private readonly Calculator engine = new Calculator();
-        private readonly List<K> keys = new List<K>();
+        private readonly List<PanelKey> keys = new List<PanelKey>();
         private readonly CalcDisplay display = new CalcDisplay();
         private readonly StackPanel keypad = new StackPanel();
         private readonly TranslateTransform move = new TranslateTransform();
@@ -446,7 +446,7 @@ namespace Calvilix.Calc.Wpf
         }
 
         // ---- keys ----
-        private UIElement KeyCell(K key, double keyHeight, double textSize)
+        private UIElement KeyCell(PanelKey key, double keyHeight, double textSize)
         {
             var cell = new StackPanel { Margin = new Thickness(2, 0, 2, 2) };
             // label strip: shift/alpha labels, the key face right below
@@ -482,7 +482,7 @@ namespace Calvilix.Calc.Wpf
                 TextTrimming = TextTrimming.None,
             };
 
-        private void AddKeyRow(K[] row, double keyHeight, double textSize)
+        private void AddKeyRow(PanelKey[] row, double keyHeight, double textSize)
         {
             // Equal columns: six keys in the top rows and five in the number rows, all at the
             // design width.
@@ -524,7 +524,7 @@ namespace Calvilix.Calc.Wpf
             keypad.Children.Add(grid);
         }
 
-        private void Press(K key)
+        private void Press(PanelKey key)
         {
             // The →Board key has no engine key and must never reach engine.Press.
             if (key == board) { Board(); return; }
