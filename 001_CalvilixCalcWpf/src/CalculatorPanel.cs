@@ -39,15 +39,15 @@ namespace Calvilix.Calc.Wpf
             { Key = key; Main = main; Shift = shift; Alpha = alpha; Style = style; }
         }
 
-        private static PanelKey Fn(Key key, string main, string shift, string alpha) => new PanelKey(key, main, shift, alpha, 0);
-        private static PanelKey Num(Key key, string main, string shift, string alpha) => new PanelKey(key, main, shift, alpha, 1);
-        private readonly PanelKey board = new PanelKey(null, "→Board", "", "", 0);
+        private static PanelKey Fn(Key key, string main, string shift, string alpha) => new PanelKey(key, main, shift, alpha, StKey);
+        private static PanelKey Num(Key key, string main, string shift, string alpha) => new PanelKey(key, main, shift, alpha, StNum);
+        private readonly PanelKey board = new PanelKey(null, "→Board", "", "", StKey);
 
         // four key pairs around the D-pad (columns 2–3)
         private PanelKey[] PadKeys() => new[]
         {
-            new PanelKey(Key.SHIFT, "SHIFT", "", "", 2),
-            new PanelKey(Key.ALPHA, "ALPHA", "", "", 3),
+            new PanelKey(Key.SHIFT, "SHIFT", "", "", StShift),
+            new PanelKey(Key.ALPHA, "ALPHA", "", "", StAlpha),
             Fn(Key.MODE, "MODE", "SETUP", ""),
             board,
             Fn(Key.CALC, "CALC", "SOLVE", "="),      // ALPHA CALC = : type equation sign
@@ -71,8 +71,8 @@ namespace Calvilix.Calc.Wpf
         // dark number keys; DEL/AC orange
         private static PanelKey[][] NumRows() => new[] {
             new[] { Num(Key.D7, "7", "CONST", ""), Num(Key.D8, "8", "CONV", ""),
-                    Num(Key.D9, "9", "CLR", "lim"), new PanelKey(Key.DEL, "DEL", "INS", "", 4),
-                    new PanelKey(Key.AC, "AC", "OFF", "", 4) },
+                    Num(Key.D9, "9", "CLR", "lim"), new PanelKey(Key.DEL, "DEL", "INS", "", StOrange),
+                    new PanelKey(Key.AC, "AC", "OFF", "", StOrange) },
             new[] { Num(Key.D4, "4", "", ""), Num(Key.D5, "5", "", ""), Num(Key.D6, "6", "HELP", "PASTE"),
                     Num(Key.MUL, "×", "nPr", "GCD"), Num(Key.DIV, "÷", "nCr", "LCM") },
             new[] { Num(Key.D1, "1", "STAT", ""), Num(Key.D2, "2", "", ""), Num(Key.D3, "3", "", "DISTR"),
@@ -105,7 +105,7 @@ namespace Calvilix.Calc.Wpf
         private Point dragLast;
         private bool dragging;
 
-        // key colours of SHIFT and ALPHA
+        // key styles, and the key colours of SHIFT and ALPHA
         private const int StKey = 0, StNum = 1, StShift = 2, StAlpha = 3, StOrange = 4;
         private const uint ShiftKey = 0xFFF2C14E, AlphaKey = 0xFF9B7FD6;   // yellow, purple
 
@@ -457,15 +457,15 @@ namespace Calvilix.Calc.Wpf
             uint bg;
             switch (key.Style)
             {
-                case 2: bg = ShiftKey; break;
-                case 3: bg = AlphaKey; break;
-                case 1: bg = 0xFF3E434B; break;       // number keys: dark grey
-                case 4: bg = 0xFFE8894A; break;       // DEL/AC: orange
+                case StShift: bg = ShiftKey; break;
+                case StAlpha: bg = AlphaKey; break;
+                case StNum: bg = 0xFF3E434B; break;    // number keys: dark grey
+                case StOrange: bg = 0xFFE8894A; break; // DEL/AC: orange
                 default: bg = 0xFF555B65; break;      // functions: grey + white text
             }
             var face = new KeyFace(Rgb(bg), key.Main, textSize,
-                key.Style == 2 ? CalcDisplay.Frozen(0xFF26292F) : Brushes.White,
-                key.Style != 2) { Height = keyHeight };
+                key.Style == StShift ? CalcDisplay.Frozen(0xFF26292F) : Brushes.White,
+                key.Style != StShift) { Height = keyHeight };
             face.Click += () => Press(key);
             key.View = face;
             // Update dims keys through this list, so every drawn key must be built by KeyCell.
@@ -589,7 +589,7 @@ namespace Calvilix.Calc.Wpf
             bool alpha = s.Indicators.Contains("A");
             foreach (var k in keys)
             {
-                bool actionKey = k.Style == 2 || k.Style == 3;     // SHIFT / ALPHA stay highlighted
+                bool actionKey = k.Style == StShift || k.Style == StAlpha;   // SHIFT / ALPHA stay highlighted
                 // With SHIFT active, a key with no shift label is dimmed, and ALPHA does the same
                 // for alpha labels. For example, after SHIFT the key 4 shows at half opacity.
                 bool blocked = (shift && k.Shift.Length == 0) || (alpha && k.Alpha.Length == 0);
