@@ -118,12 +118,12 @@ namespace Calvilix.Calc.Wpf
             CornerRadius = new CornerRadius(18);
             BorderThickness = new Thickness(1.5);
             BorderBrush = CalcDisplay.Frozen(0xFF8C939C);
-            var sq = new GradientStopCollection();         // soft grey shell
-            sq.Add(new GradientStop(Rgb(0xFFF1F3F5), 0));
-            sq.Add(new GradientStop(Rgb(0xFFC9CED4), 0.5));
-            sq.Add(new GradientStop(Rgb(0xFFAEB4BC), 1));
+            var stops = new GradientStopCollection();      // soft grey shell
+            stops.Add(new GradientStop(Rgb(0xFFF1F3F5), 0));
+            stops.Add(new GradientStop(Rgb(0xFFC9CED4), 0.5));
+            stops.Add(new GradientStop(Rgb(0xFFAEB4BC), 1));
             // An angle of 90 runs the gradient from top (light) to bottom (dark).
-            Background = new LinearGradientBrush(sq, 90);
+            Background = new LinearGradientBrush(stops, 90);
             if (!floating)
                 Effect = new DropShadowEffect { BlurRadius = 22, ShadowDepth = 4, Opacity = 0.35 };
             RenderTransform = move;
@@ -163,8 +163,7 @@ namespace Calvilix.Calc.Wpf
             Child = stack;
 
             // remembered zoom
-            double s = LoadScale();
-            scale.ScaleX = scale.ScaleY = s;
+            scale.ScaleX = scale.ScaleY = LoadScale();
 
             Update(engine.State());
         }
