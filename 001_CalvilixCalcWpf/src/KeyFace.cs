@@ -21,7 +21,7 @@ internal sealed class KeyFace : Grid
 
     private readonly Border face;
     private readonly TextBlock text;
-    private readonly Brush up, downBrush;
+    private readonly Brush upBrush, downBrush;
     private const double Depth = 4;   // how far the face sits above its shadow
     private const double Radius = 9;
     private bool pressed;
@@ -50,7 +50,7 @@ internal sealed class KeyFace : Grid
             Background = new LinearGradientBrush(Shade(color, 0.55), Shade(color, 0.40), 90),
         });
 
-        up = new LinearGradientBrush(new GradientStopCollection
+        upBrush = new LinearGradientBrush(new GradientStopCollection
         {
             new GradientStop(Shade(color, 1.35), 0),
             new GradientStop(color, 0.5),
@@ -122,10 +122,10 @@ internal sealed class KeyFace : Grid
         // The vertical margins always total Depth + 2, so the face keeps its height and only
         // moves. Up is 1 top / 5 bottom, down is 4 top / 2 bottom, a 3 px drop.
         face.Margin = new Thickness(1, 1 + shift, 1, Depth + 1 - shift);
-        face.Background = p ? downBrush : up;
+        face.Background = p ? downBrush : upBrush;
         // The middle stop of the up brush is the caller's colour. The edge is lightened from it
         // when up and darkened when down.
-        var topColor = ((LinearGradientBrush)up).GradientStops[1].Color;
-        face.BorderBrush = new SolidColorBrush(p ? Shade(topColor, 0.7) : Shade(topColor, 1.6));
+        var baseColor = ((LinearGradientBrush)upBrush).GradientStops[1].Color;
+        face.BorderBrush = new SolidColorBrush(p ? Shade(baseColor, 0.7) : Shade(baseColor, 1.6));
     }
 }
