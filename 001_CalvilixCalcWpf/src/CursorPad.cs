@@ -59,15 +59,15 @@ internal sealed class CursorPad : FrameworkElement
         double b = 1.0, depth = 4.0;
         // The corner radius is at least half the face height, so the short ends come out fully
         // round.
-        double facet = (h - depth) / 2.0;
+        double radius = (h - depth) / 2.0;
 
         // The shadow slab has the face's shape moved down by depth.
         dc.DrawRoundedRectangle(CalcDisplay.Frozen(0xFF2E3238), null,
-            new Rect(b, b + depth, w - 2 * b, h - 2 * b - depth), facet, facet);
+            new Rect(b, b + depth, w - 2 * b, h - 2 * b - depth), radius, radius);
 
         // The pad's face, a plastic slab sitting above its shadow; it is split into four
         // quadrants by its diagonals, one per direction.
-        var faceGeo = new RectangleGeometry(new Rect(b, b, w - 2 * b, h - 2 * b - depth), facet, facet);
+        var faceGeo = new RectangleGeometry(new Rect(b, b, w - 2 * b, h - 2 * b - depth), radius, radius);
         var faceBrush = new LinearGradientBrush(new GradientStopCollection
         {
             new GradientStop(Color.FromRgb(0x7A, 0x80, 0x8B), 0),
