@@ -72,14 +72,14 @@ internal sealed class CalcDisplay : FrameworkElement
         var w = ActualWidth; var h = ActualHeight;
         dc.DrawRoundedRectangle(Lcd, null, new Rect(0, 0, w, h), 10, 10);
         // The LCD background is drawn even before any state has been shown.
-        if (this.state is not { } st) return;
+        if (state is not { } st) return;
         double pad = 10;
         Text(dc, string.Join("  ", st.Indicators), pad, pad + 10, 11, tf: MonoBold, b: Dim);
 
         // Menu and equation screens replace the whole lower area, so no result or error is drawn
         // with them.
         if (st.Menu is { } menu) { DrawMenu(dc, menu, pad, 30, w - 2 * pad); return; }
-        if (st.EqnCells is { } eqn) { DrawEqn(dc, pad, w - 2 * pad, h); return; }
+        if (st.EqnCells is not null) { DrawEqn(dc, pad, w - 2 * pad, h); return; }
 
         const double line1 = 19;
         double y = 48;
@@ -159,17 +159,17 @@ internal sealed class CalcDisplay : FrameworkElement
 
     private void DrawEqn(DrawingContext dc, double pad, double w, double height)
     {
-        int nVars = this.state!.EqnCells.Count;
+        int nVars = state!.EqnCells.Count;
         // The column count comes from the first row, and every row is indexed up to that count.
-        int cols = nVars == 0 ? 0 : state!.EqnCells[0].Count;
+        int cols = nVars == 0 ? 0 : state.EqnCells[0].Count;
         if (cols == 0) return;
         double colW = w / cols;
         double head = 20;
         // With 3 rows, a smaller row height keeps the table above the input line.
         double rowH = nVars == 3 ? 19 : 22;  // 3 equations need to fit in the LCD
-        for (int c = 0; c < cols && c < state!.EqnHeaders.Count; c++)
+        for (int c = 0; c < cols && c < state.EqnHeaders.Count; c++)
         {
-            string hd = state!.EqnHeaders[c];
+            string hd = state.EqnHeaders[c];
             Text(dc, hd, pad + colW * c + (colW - Measure(hd, 11)) / 2, head + 11, 11, Dim);
         }
         double top = head + 14;
@@ -179,9 +179,9 @@ internal sealed class CalcDisplay : FrameworkElement
             {
                 double x = pad + colW * c;
                 double y = top + rowH * r;
-                bool sel = r == state!.EqnRow && c == state!.EqnCol;
+                bool sel = r == state.EqnRow && c == state.EqnCol;
                 if (sel) dc.DrawRectangle(Ink, null, new Rect(x + 1, y + 1, colW - 2, rowH - 2));
-                string v = state!.EqnCells[r][c];
+                string v = state.EqnCells[r][c];
                 double fs = rowH * 0.7;
                 double vw = Measure(v, fs);
                 double maxw = colW - 6;
@@ -192,22 +192,22 @@ internal sealed class CalcDisplay : FrameworkElement
             }
         }
         double bottom = height - 8;
-        if (!string.IsNullOrEmpty(state!.Input))
+        if (!string.IsNullOrEmpty(state.Input))
         {
             // field editing: scroll so the end of the input stays visible, cursor after it
-            double iw = Measure(state!.Input, 18);
+            double iw = Measure(state.Input, 18);
             // Scroll left only when the input is wider than the field, keeping its end and the
             // cursor 12 px from the right.
             double so = Math.Min(0, w - 12 - iw);
             dc.PushClip(new RectangleGeometry(new Rect(pad, bottom - 22, w, height - bottom + 22)));
-            Text(dc, state!.Input, pad + so, bottom, 18);
+            Text(dc, state.Input, pad + so, bottom, 18);
             DrawCursorLine(dc, pad + so + iw, bottom, 18);
             dc.Pop();
         }
-        else if (!string.IsNullOrEmpty(state!.Result))
+        else if (!string.IsNullOrEmpty(state.Result))
         {
-            double rw = Measure(state!.Result, 18);
-            Text(dc, state!.Result, pad + w - rw, bottom, 18);
+            double rw = Measure(state.Result, 18);
+            Text(dc, state.Result, pad + w - rw, bottom, 18);
         }
     }
 
@@ -278,7 +278,7 @@ internal sealed class CalcDisplay : FrameworkElement
                 return Text(dc, t.Text, x, y, size);
             case LayoutCursor:
                 // Only the measure pass (dc == null) records the cursor's x.
-                if (dc is null) this.cursorX = x;
+                if (dc is null) cursorX = x;
                 else DrawCursorLine(dc, x, y, size);
                 return 2;
             // Must stay above the general row case: an empty row draws a placeholder square
