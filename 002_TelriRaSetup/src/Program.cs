@@ -109,21 +109,21 @@ namespace TelriRa.Setup
         shell = Activator.CreateInstance(t);
         // Shell.Application is late-bound, so every call goes through InvokeMember. A missing
         // Start menu link gives a null folder or item, so no verb runs.
-        var folder = t.InvokeMember("NameSpace", System.Reflection.BindingFlags.InvokeMethod,
+        var folder = t.InvokeMember("NameSpace", BindingFlags.InvokeMethod,
           null, shell, new object[] { Path.GetDirectoryName(StartMenuLink) });
         var item = folder?.GetType().InvokeMember("ParseName",
-          System.Reflection.BindingFlags.InvokeMethod, null, folder, new object[] { Path.GetFileName(StartMenuLink) });
-        var verbs = item?.GetType().InvokeMember("Verbs", System.Reflection.BindingFlags.InvokeMethod, null, item, null);
+          BindingFlags.InvokeMethod, null, folder, new object[] { Path.GetFileName(StartMenuLink) });
+        var verbs = item?.GetType().InvokeMember("Verbs", BindingFlags.InvokeMethod, null, item, null);
         if (verbs != null) {
-          int count = (int)verbs.GetType().InvokeMember("Count", System.Reflection.BindingFlags.GetProperty, null, verbs, null);
+          int count = (int)verbs.GetType().InvokeMember("Count", BindingFlags.GetProperty, null, verbs, null);
           for (int i = 0; i < count; i++) {
-            var v = verbs.GetType().InvokeMember("Item", System.Reflection.BindingFlags.InvokeMethod, null, verbs, new object[] { i });
+            var v = verbs.GetType().InvokeMember("Item", BindingFlags.InvokeMethod, null, verbs, new object[] { i });
             // Verbs are matched on display text with '&' accelerator marks removed. Names
             // containing "unpin" are skipped so an existing pin is not undone.
-            var name = ((string)v.GetType().InvokeMember("Name", System.Reflection.BindingFlags.GetProperty, null, v, null) ?? "").Replace("&", "");
+            var name = ((string)v.GetType().InvokeMember("Name", BindingFlags.GetProperty, null, v, null) ?? "").Replace("&", "");
             if (name.IndexOf("taskbar", StringComparison.OrdinalIgnoreCase) >= 0 &&
                 name.IndexOf("unpin", StringComparison.OrdinalIgnoreCase) < 0) {
-              v.GetType().InvokeMember("DoIt", System.Reflection.BindingFlags.InvokeMethod, null, v, null);
+              v.GetType().InvokeMember("DoIt", BindingFlags.InvokeMethod, null, v, null);
               break;
             }
           }
@@ -155,15 +155,15 @@ namespace TelriRa.Setup
       var t = Type.GetTypeFromProgID("WScript.Shell");
       var shell = Activator.CreateInstance(t);
       try {
-        var link = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod,
+        var link = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod,
                                   null, shell, new object[] { lnk });
         var lt = link.GetType();
-        lt.InvokeMember("TargetPath",       System.Reflection.BindingFlags.SetProperty, null, link, new object[] { target });
-        lt.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { Path.GetDirectoryName(target) });
+        lt.InvokeMember("TargetPath",       BindingFlags.SetProperty, null, link, new object[] { target });
+        lt.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { Path.GetDirectoryName(target) });
         // ",0" selects the first icon resource inside the exe.
-        lt.InvokeMember("IconLocation",     System.Reflection.BindingFlags.SetProperty, null, link, new object[] { target + ",0" });
-        lt.InvokeMember("Description",      System.Reflection.BindingFlags.SetProperty, null, link, new object[] { DisplayName + " - interactive whiteboard" });
-        lt.InvokeMember("Save",             System.Reflection.BindingFlags.InvokeMethod, null, link, null);
+        lt.InvokeMember("IconLocation",     BindingFlags.SetProperty, null, link, new object[] { target + ",0" });
+        lt.InvokeMember("Description",      BindingFlags.SetProperty, null, link, new object[] { DisplayName + " - interactive whiteboard" });
+        lt.InvokeMember("Save",             BindingFlags.InvokeMethod, null, link, null);
         Marshal.FinalReleaseComObject(link);
       } finally { Marshal.FinalReleaseComObject(shell); }
     }
