@@ -198,10 +198,10 @@ internal sealed class CalcDisplay : FrameworkElement
             double iw = Measure(state.Input, 18);
             // Scroll left only when the input is wider than the field, keeping its end and the
             // cursor 12 px from the right.
-            double so = Math.Min(0, w - 12 - iw);
+            double offset = Math.Min(0, w - 12 - iw);
             dc.PushClip(new RectangleGeometry(new Rect(pad, bottom - 22, w, height - bottom + 22)));
-            Text(dc, state.Input, pad + so, bottom, 18);
-            DrawCursorLine(dc, pad + so + iw, bottom, 18);
+            Text(dc, state.Input, pad + offset, bottom, 18);
+            DrawCursorLine(dc, pad + offset + iw, bottom, 18);
             dc.Pop();
         }
         else if (!string.IsNullOrEmpty(state.Result))
